@@ -27,11 +27,11 @@ namespace Example
         public const float FrameTime = 1f / 60f;
         private const string FrailtyMedical = "SomeAuthor.FrailtyMedical";
 
-        public readonly Plugin plugin;
-        public readonly HUDManager hudManager;
-        public readonly PlayerControllerB player;
-        public readonly DissonanceComms comms;
-        public readonly IngamePlayerSettings settings;
+        private readonly Plugin plugin;
+        private readonly HUDManager hudManager;
+        private readonly PlayerControllerB player;
+        private readonly DissonanceComms comms;
+        private readonly IngamePlayerSettings settings;
         private readonly VoicePlayerState voice;
         private readonly FrailtyConfig frailty;
         private readonly OtherMod mod;

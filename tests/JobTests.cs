@@ -25,6 +25,8 @@ namespace Tests
             string file = File.ReadAllText(SettingsFile);
             var sections = Regex.Matches(file, @"^\[(.*)\]", RegexOptions.Multiline).Select(m => m.Groups[1].Value);
             Assert.Equal(new[] { "General", "Health and Stamina", "Utility slot", "Mic" }, sections);
+            // Every setting under its section with its description.
+            Assert.Equal(14, Regex.Matches(file, @"^## .*\n(## .*\n)*# Setting type: .*\n# Default value: .*\n(# .*\n)?\w+ = ", RegexOptions.Multiline).Count);
             Assert.Contains("## Show a red crossed-out mic while your mic is turned off in the game settings.", file);
             Assert.DoesNotContain("Gone", file);
             Assert.True(Plugin.textOutline.Value);

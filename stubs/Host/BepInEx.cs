@@ -84,7 +84,6 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
-        public override string ToString() => Section + "." + Key;
     }
 
     public abstract class AcceptableValueBase
@@ -121,15 +120,13 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, object defaultValue, ConfigDescription description)
         {
             ConfigFile = file;
-            Definition = definition;
             DefaultValue = defaultValue;
             Description = description;
         }
@@ -173,8 +170,8 @@ namespace BepInEx.Configuration
         private T value;
         public event EventHandler SettingChanged;
 
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, defaultValue, description)
+        internal ConfigEntry(ConfigFile file, T defaultValue, ConfigDescription description)
+            : base(file, defaultValue, description)
         {
             value = Clamp(defaultValue);
         }
@@ -217,7 +214,7 @@ namespace BepInEx.Configuration
         }
 
         // Values go to the settings bound so far; the rest wait as orphaned entries.
-        public void Reload()
+        private void Reload()
         {
             lock (_ioLock)
             {
@@ -271,7 +268,7 @@ namespace BepInEx.Configuration
             lock (_ioLock)
             {
                 if (Entries.TryGetValue(def, out ConfigEntryBase existing)) return (ConfigEntry<T>)existing;
-                var entry = new ConfigEntry<T>(this, def, defaultValue, configDescription);
+                var entry = new ConfigEntry<T>(this, defaultValue, configDescription);
                 Entries[def] = entry;
                 if (OrphanedEntries.TryGetValue(def, out string saved))
                 {
