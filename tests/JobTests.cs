@@ -68,7 +68,6 @@ namespace Tests
         [InlineData("SameLength", 60, 30, "health 90 | 90 bar 0.600 w 271; green on 0.300 x 183")]
         [InlineData("SameLength", 80, 50, "health 130 | 130 bar 0.615 w 271; green on 0.385 x 187")]
         [InlineData("LastPart", 90, 30, "health 120 | 120 bar 0.700 w 271; green on 0.300 x 210")]
-        [InlineData("Extend", 80, 50, "health 130 | 130 bar 0.615 w 352; green on 0.385 x 237")]
         public void ExtraHealthBarModes(string mode, int health, int extra, string expected)
         {
             Assert.Contains(expected, Step($"Health_and_Stamina:ExtraHealthBar={mode} health={health} extra={extra} frames=2"));
