@@ -79,10 +79,10 @@ namespace CustomHUD
         // re-read the text colors.
         private static void Setup(CustomHUD_Mono hud)
         {
-            owner = hud;
             // A rebuilt HUD starts unextended, so the next Draw re-reads the base size and
-            // position from the new bar.
-            extended = false;
+            // position from the new bar. The same HUD keeps its widened bar and base values.
+            if (owner != hud) extended = false;
+            owner = hud;
             Image src = hud.healthBar;
             redRect = src.rectTransform;
             text1Color = hud.healthText != null ? hud.healthText.color : Color.white;

@@ -82,6 +82,12 @@ namespace Tests
             string back = Step("extra=0 frames=2");
             Assert.Contains("health 80 | 80 bar 0.800 w 271; green off", back);
             Assert.Contains("slot x 291 y -138", back);
+
+            // The overlay is lost while the bar is widened: it comes back on the normal size.
+            Step("extra=50 frames=2");
+            UnityEngine.Object.Destroy(CustomHUD_Mono.instance.GetComponentsInChildren<Image>(true).First(i => i.name == "LansaNix ExtraHealth").gameObject);
+            Assert.Contains("w 352; green on 0.385 x 237", Step(""));
+            Assert.Contains("w 271; green off", Step("extra=0"));
         }
 
         [Fact]
