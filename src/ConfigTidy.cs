@@ -132,14 +132,14 @@ namespace CustomHUD
 
                 // Orphaned values go in too, so settings not bound this session stay in the file
                 // with their last value.
-                var rows = entries.Select(x => (def: x.Key, entry: (ConfigEntryBase)x.Value, val: x.Value.GetSerializedValue()))
+                var rows = entries.Select(x => (def: x.Key, entry: x.Value, val: x.Value.GetSerializedValue()))
                                   .Concat((orphans ?? new Dictionary<ConfigDefinition, string>()).Select(x => (def: x.Key, entry: (ConfigEntryBase)null, val: x.Value)));
 
                 using (var writer = new StreamWriter(cfg.ConfigFilePath, false, Utility.UTF8NoBom))
                 {
                     if (meta != null)
                     {
-                        writer.WriteLine(string.Format("## Settings file was created by plugin {0} v{1}", (object)meta.Name, (object)meta.Version));
+                        writer.WriteLine(string.Format("## Settings file was created by plugin {0} v{1}", meta.Name, meta.Version));
                         writer.WriteLine("## Plugin GUID: " + meta.GUID);
                         writer.WriteLine();
                     }
