@@ -95,8 +95,8 @@ namespace CustomHUD
 
                 // Only reports made in this same frame count. Example: meter 0.50 to 0.49, extra
                 // -0.02, deltaTime 0.02 gives (-0.01 - 0.02) / 0.02 = -1.5 per second.
-                float baseline = (extraFrame == UnityEngine.Time.frameCount) ? extra : 0.0f;
-                Last = (__instance.sprintMeter - __state + baseline)
+                float reported = (extraFrame == UnityEngine.Time.frameCount) ? extra : 0.0f;
+                Last = (__instance.sprintMeter - __state + reported)
                     / UnityEngine.Time.deltaTime;
                 // Starts at -100, so no frame matches it before the first measurement.
                 LastFrame = UnityEngine.Time.frameCount;

@@ -261,7 +261,7 @@ namespace CustomHUD
             CopyRect(redRect, greenRect);
             Rect r = redRect.rect;
             float left = 0f, right = 0f;
-            var sprite = hudSprite(green);
+            var sprite = SpriteOf(green);
             if (sprite != null && sprite.rect.width > 0f)
             {
                 // The padding is left, bottom, right, top in sprite pixels. x and z are scaled to
@@ -281,7 +281,7 @@ namespace CustomHUD
             green.fillAmount = Mathf.Clamp01(to - from);
         }
 
-        private static Sprite hudSprite(Image i)
+        private static Sprite SpriteOf(Image i)
         {
             if (i != null) return i.sprite;
             return null;

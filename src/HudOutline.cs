@@ -94,7 +94,7 @@ namespace CustomHUD
                 {
                     mark = text.gameObject.AddComponent<OutlineMarker>();
                     mark.originalFont = text.font;
-                    mark.original = text.fontSharedMaterial;
+                    mark.originalMaterial = text.fontSharedMaterial;
                 }
 
                 if (on)
@@ -107,7 +107,7 @@ namespace CustomHUD
                 {
                     // Back to the text's own font and material.
                     if (mark.originalFont != null && text.font != mark.originalFont) text.font = mark.originalFont;
-                    text.fontSharedMaterial = mark.original;
+                    text.fontSharedMaterial = mark.originalMaterial;
                 }
                 // The outline material changes the padding the text mesh needs, so it is
                 // recomputed before the rebuild.
@@ -151,6 +151,6 @@ namespace CustomHUD
         /// Kept on the text object itself, so it lasts across scans and switches.
         /// </summary>
         public TMP_FontAsset originalFont;
-        public Material original;
+        public Material originalMaterial;
     }
 }
