@@ -99,10 +99,10 @@ namespace CustomHUD
 
         /* The sections come out in the order of our own list, then the ones not in
          * it, in ordinal order. Each setting goes with its section; orphaned ones are
-         * written without a description.<br/>
-         * This does the same job BepInEx's own <em>ConfigFile.Save</em> does, and
-         * leaves the original <em>Save</em> in charge if anything here goes wrong. */
-        private static int    Rank(string section) { int i = Array.IndexOf(Order, section); return i < 0 ? Order.Length : i; }
+         * written without a description.
+         * This does the same job BepInEx's own ConfigFile.Save does, and
+         * leaves the original Save in charge if anything here goes wrong. */
+        private static int Rank(string section) { int i = Array.IndexOf(Order, section); return i < 0 ? Order.Length : i; }
 
         private static bool SavePrefix(ConfigFile __instance)
         {

@@ -96,7 +96,7 @@ namespace CustomHUD
         /// are reworded, and the bleeding texts depend on Frailty's NoHeal rule.</summary>
         public static bool TryGet(string key, out string title, out string body, out Color color)
         {
-                if (entries.TryGetValue(key, out var e))
+            if (entries.TryGetValue(key, out var e))
             {
                 title = e.title; body = e.body; color = e.color;
                 // Only the five cases below have alternate text. Every other id keeps its default
